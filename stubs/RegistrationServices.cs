@@ -15,11 +15,13 @@ namespace System.Runtime.InteropServices
 			ArrayList types = ComTypes(assembly);
 			foreach (Type type in types)
 			{
-				using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(ClsidKey(type)))
+				string progId = ProgId(type);
+				using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + Clsid(type)))
+				using (RegistryKey server = key.CreateSubKey("InprocServer32"))
+				using (RegistryKey progIdKey = key.CreateSubKey("ProgId"))
 				{
 					key.SetValue("", type.FullName);
-					key.CreateSubKey("ProgId").SetValue("", ProgId(type));
-					RegistryKey server = key.CreateSubKey("InprocServer32");
+					progIdKey.SetValue("", progId);
 					server.SetValue("", "mscoree.dll");
 					server.SetValue("ThreadingModel", "Both");
 					server.SetValue("Class", type.FullName);
@@ -27,10 +29,9 @@ namespace System.Runtime.InteropServices
 					server.SetValue("RuntimeVersion", assembly.ImageRuntimeVersion);
 					if ((flags & AssemblyRegistrationFlags.SetCodeBase) != 0)
 						server.SetValue("CodeBase", assembly.CodeBase);
-					server.Close();
 				}
-				using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(ProgId(type) + @"\CLSID"))
-					key.SetValue("", type.GUID.ToString("B").ToUpper());
+				using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(progId + @"\CLSID"))
+					key.SetValue("", Clsid(type));
 				CallUserFunction(type, typeof(ComRegisterFunctionAttribute));
 			}
 			return types.Count > 0;
@@ -43,7 +44,7 @@ namespace System.Runtime.InteropServices
 			foreach (Type type in types)
 			{
 				CallUserFunction(type, typeof(ComUnregisterFunctionAttribute));
-				Registry.ClassesRoot.DeleteSubKeyTree(ClsidKey(type), false);
+				Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + Clsid(type), false);
 				Registry.ClassesRoot.DeleteSubKeyTree(ProgId(type), false);
 			}
 			return types.Count > 0;
@@ -72,9 +73,9 @@ namespace System.Runtime.InteropServices
 		}
 
 
-		static string ClsidKey(Type type)
+		static string Clsid(Type type)
 		{
-			return @"CLSID\" + type.GUID.ToString("B").ToUpper();
+			return type.GUID.ToString("B").ToUpper();
 		}
 
 
