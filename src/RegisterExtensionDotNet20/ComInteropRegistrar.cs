@@ -24,7 +24,7 @@ namespace RegisterExtension
 			{
 				RegistrationServices regasm			= new RegistrationServices();
 				Assembly			 asm			= Assembly.LoadFrom(assembly);
-				AssemblyRegistrationFlags flags	= useCodeBase ? AssemblyRegistrationFlags.SetCodeBase : 0;
+				AssemblyRegistrationFlags flags	= useCodeBase ? AssemblyRegistrationFlags.SetCodeBase : AssemblyRegistrationFlags.None;
 				bool result							= regasm.RegisterAssembly(asm, flags);
 				if (result)
 				{
