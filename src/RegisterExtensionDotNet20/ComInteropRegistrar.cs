@@ -68,8 +68,7 @@ namespace RegisterExtension
 		static Assembly MyResolveEventHandler(object sender, ResolveEventArgs e)
 		{
 			Assembly asm = null;
-			string name = e.Name;
-			string[] parts = name.Split(new char[]{','});
+			string[] parts = e.Name.Split(new char[]{','});
 			string fileName = parts[0] + ".dll";
 			foreach (string codeBase in codeBases)
 			{
