@@ -169,21 +169,21 @@ namespace RegisterExtension
 		static string FixupPath(string path)
 		{
 			string assembly = path;
-			string asm1 = Path.GetFileName(assembly);
+			string fileName = Path.GetFileName(assembly);
 			string dir = Path.GetDirectoryName(assembly);
 			string config = Path.GetFileName(dir);
 			dir = Path.GetDirectoryName(dir);
-			string platformType = Path.GetFileName(dir);
-			if ((platformType != null) && (platformType.ToLower() == "obj"))
+			string intermediateFolder = Path.GetFileName(dir);
+			if ((intermediateFolder != null) && (intermediateFolder.ToLower() == "obj"))
 			{
 				dir = Path.GetDirectoryName(dir);
 				assembly = Path.Combine(dir, "bin");
 				assembly = Path.Combine(assembly, config);
-				assembly = Path.Combine(assembly, asm1);
+				assembly = Path.Combine(assembly, fileName);
 				if (!File.Exists(assembly))
 				{
 					assembly = Path.Combine(dir, "bin");
-					assembly = Path.Combine(assembly, asm1);
+					assembly = Path.Combine(assembly, fileName);
 				}
 			}
 			return assembly;
